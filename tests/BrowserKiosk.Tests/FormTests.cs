@@ -60,7 +60,6 @@ namespace BrowserKiosk.Tests
 
                 // The click is posted, not made inside the step: the kiosk's modal loop must run
                 // while no step is running.
-
                 Assert.True(Ui.RunUntil(() => new MainForm(AppSettings.Load()), main =>
                 {
                     KioskForm kiosk = Application.OpenForms.OfType<KioskForm>().SingleOrDefault();

@@ -8,7 +8,7 @@ using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
-// The forms share one message loop per thread and one ini and log beside the program.
+// The tests share one UI thread, and the ini and log beside the program.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace BrowserKiosk.Tests
