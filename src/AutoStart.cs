@@ -101,6 +101,7 @@ namespace BrowserKiosk
         private static bool TryCreateShortcut()
         {
             object shell = null;
+            object shortcut = null;
             try
             {
                 // WScript.Shell is bound late by ProgID, so no interop assembly is needed. A
@@ -116,7 +117,7 @@ namespace BrowserKiosk
                     return false;
                 }
 
-                object shortcut = shell.GetType().InvokeMember(
+                shortcut = shell.GetType().InvokeMember(
                     "CreateShortcut", BindingFlags.InvokeMethod, null, shell,
                     new object[] { ShortcutPath });
                 if (shortcut == null)
@@ -158,6 +159,10 @@ namespace BrowserKiosk
                 // Release errors are swallowed so that cleanup cannot change the result.
                 try
                 {
+                    if (shortcut != null && System.Runtime.InteropServices.Marshal.IsComObject(shortcut))
+                    {
+                        System.Runtime.InteropServices.Marshal.ReleaseComObject(shortcut);
+                    }
                     if (shell != null && System.Runtime.InteropServices.Marshal.IsComObject(shell))
                     {
                         System.Runtime.InteropServices.Marshal.ReleaseComObject(shell);
