@@ -264,24 +264,24 @@ namespace BrowserKiosk
             header.Size = new Size(ClientSize.Width, 64);
             header.Dock = DockStyle.Top;
 
-            Label header_title = new Label();
-            header_title.Text = "浏览器全屏展示";
-            header_title.ForeColor = Color.White;
-            header_title.Font = Theme.Title;
-            header_title.AutoSize = true;
-            header_title.Location = new Point(18, 8);
-            header_title.BackColor = Color.Transparent;
+            Label headerTitle = new Label();
+            headerTitle.Text = "浏览器全屏展示";
+            headerTitle.ForeColor = Color.White;
+            headerTitle.Font = Theme.Title;
+            headerTitle.AutoSize = true;
+            headerTitle.Location = new Point(18, 8);
+            headerTitle.BackColor = Color.Transparent;
 
-            Label header_sub = new Label();
-            header_sub.Text = "内嵌 WebView2 内核 · 全屏置顶 · 支持开机自启";
-            header_sub.ForeColor = Color.FromArgb(222, 240, 252);
-            header_sub.Font = Theme.Base;
-            header_sub.AutoSize = true;
-            header_sub.Location = new Point(20, 38);
-            header_sub.BackColor = Color.Transparent;
+            Label headerSubtitle = new Label();
+            headerSubtitle.Text = "内嵌 WebView2 内核 · 全屏置顶 · 支持开机自启";
+            headerSubtitle.ForeColor = Color.FromArgb(222, 240, 252);
+            headerSubtitle.Font = Theme.Base;
+            headerSubtitle.AutoSize = true;
+            headerSubtitle.Location = new Point(20, 38);
+            headerSubtitle.BackColor = Color.Transparent;
 
-            header.Controls.Add(header_title);
-            header.Controls.Add(header_sub);
+            header.Controls.Add(headerTitle);
+            header.Controls.Add(headerSubtitle);
             header.Paint += delegate (object sender, PaintEventArgs e)
             {
                 // A zero-sized rectangle makes LinearGradientBrush throw, for example while the
@@ -300,7 +300,7 @@ namespace BrowserKiosk
                 // The small text is centred on the subtitle line and right-aligned with a 14-pixel
                 // margin. With a 640-pixel header and 60-pixel text, it starts at x = 566. Both
                 // coordinates are clamped so the text never leaves the left or top edge.
-                int crY = header_sub.Top + (header_sub.Height - credit.Height) / 2;
+                int crY = headerSubtitle.Top + (headerSubtitle.Height - credit.Height) / 2;
                 TextRenderer.DrawText(e.Graphics, "by DordaVan", Theme.Small,
                     new Point(Math.Max(8, header.ClientSize.Width - credit.Width - 14),
                               Math.Max(0, crY)),
