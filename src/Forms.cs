@@ -300,10 +300,10 @@ namespace BrowserKiosk
                 // The small text is centred on the subtitle line and right-aligned with a 14-pixel
                 // margin. With a 640-pixel header and 60-pixel text, it starts at x = 566. Both
                 // coordinates are clamped so the text never leaves the left or top edge.
-                int crY = headerSubtitle.Top + (headerSubtitle.Height - credit.Height) / 2;
+                int creditY = headerSubtitle.Top + (headerSubtitle.Height - credit.Height) / 2;
                 TextRenderer.DrawText(e.Graphics, "by DordaVan", Theme.Small,
                     new Point(Math.Max(8, header.ClientSize.Width - credit.Width - 14),
-                              Math.Max(0, crY)),
+                              Math.Max(0, creditY)),
                     Color.FromArgb(206, 228, 244, 255),
                     TextFormatFlags.NoPrefix);
             };
